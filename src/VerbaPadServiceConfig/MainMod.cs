@@ -190,6 +190,20 @@ namespace VerbaPadServiceConfig
             }
         }
 
+        public class udtHashField
+        {
+            public string SelectField = "";
+            public bool FormatValue = false;
+            public string FormatDate = "";
+            public string RecordField = "";
+            public bool CampoLinhas = false;
+            public string NomeCampo = "";
+
+            public udtHashField()
+            {
+            }
+        }
+
         public static string GetServerBasePath()
         {
             return ReadConfigura("filepath");
@@ -540,12 +554,10 @@ namespace VerbaPadServiceConfig
                         }
                     }
                     string text11 = string.Format("{0}.{1}", Convert.ToDouble(text), num4);
-                    double result = Convert.ToDouble(text11);
-                    return result;
+                    return Convert.ToDouble(text11);
                 }
                 string text12 = string.Format("{0}.{1}", Convert.ToDouble(text), num4);
-                double result = Convert.ToDouble(text12);
-                return result;
+                return Convert.ToDouble(text12);
             }
             if (num6 == 1)
             {
@@ -571,8 +583,7 @@ namespace VerbaPadServiceConfig
                     return result;
                 }
                 string text15 = string.Format("{0}.{1}", text, num4);
-                double result = Convert.ToDouble(text15);
-                return result;
+                return Convert.ToDouble(text15);
             }
             string text16 = string.Format("{0}.{1}", text, num4);
             return Convert.ToDouble(text16);
