@@ -223,7 +223,7 @@ namespace VerbaPadServiceConfig
                         this.txtFilePath.Focus();
                         return;
                     }
-                    XmlTextWriter writer = new XmlTextWriter(string.Format("{0}\\VerbaPadServiceConfig.xml", this.m_settingsdir), null);
+                    XmlTextWriter writer = new XmlTextWriter(Path.Combine(this.m_settingsdir, "VerbaPadServiceConfig.xml"), null);
                     writer.WriteStartDocument();
                     writer.WriteStartElement("Config");
                     writer.WriteElementString("HostName", sHost);
