@@ -512,7 +512,7 @@ namespace VerbaPadServiceConfig
             {
                 text2 = text5.Substring(3);
             }
-            num4 = Convert.ToDouble(text2.Substring(0, num5));
+            num4 = drdouble(text2.Substring(0, num5));
             num3 = Convert.ToDouble(text2.Substring(num5, num2 - num5));
             text = text3;
             string text6 = num4.ToString();
@@ -536,7 +536,7 @@ namespace VerbaPadServiceConfig
                 }
                 if (num6 == 2)
                 {
-                    string text9 = string.Format("{0}.{1}", text, num4.ToString().Trim());
+                    string text9 = string.Format("{0}.{1}", text, text2.Substring(0, num5));
                     double result = Convert.ToDouble(text9);
                     return result;
                 }
@@ -545,7 +545,7 @@ namespace VerbaPadServiceConfig
                     if (num3 > 0.0)
                     {
                         num4 += 1.0;
-                        if (Convert.ToDouble(Right_String(text7, num5)) == 0.0)
+                        if (Convert.ToDouble(Right_String(Zerar(num4.ToString(), num5, "0"), num5)) == 0.0)
                         {
                             num4 = 0.0;
                             string text10 = string.Format("{0}.{1}", Convert.ToDouble(text) + 1.0, num4);
@@ -553,7 +553,7 @@ namespace VerbaPadServiceConfig
                             return result;
                         }
                     }
-                    string text11 = string.Format("{0}.{1}", Convert.ToDouble(text), num4);
+                    string text11 = string.Format("{0}.{1}", Convert.ToDouble(text), Zerar(num4.ToString(), num5, "0"));
                     return Convert.ToDouble(text11);
                 }
                 string text12 = string.Format("{0}.{1}", Convert.ToDouble(text), num4);
@@ -579,7 +579,7 @@ namespace VerbaPadServiceConfig
                 if (num3 > 0.0)
                 {
                     string text14 = string.Format("{0}.{1}", text, num4);
-                    double result = Convert.ToDouble(text14 + 1);
+                    double result = Convert.ToDouble(text14) + 1;
                     return result;
                 }
                 string text15 = string.Format("{0}.{1}", text, num4);
