@@ -1091,9 +1091,6 @@ namespace VerbaPadServiceConfig
                     {
                         sqlCommand.Parameters.Clear();
                         sqlCommand.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = Entidade;
-                        text2 = "";
-                        text3 = "";
-                        text4 = "";
                         sqlCommand.CommandText = "select desconto1,desconto2,desconto3 from Clientes with (NoLock) where codigo=@Cliente";
                         SqlDataReader sqlDataReader3 = sqlCommand.ExecuteReader();
                         if (sqlDataReader3.Read())
@@ -1233,9 +1230,9 @@ namespace VerbaPadServiceConfig
                     SqlDataReader sqlDataReader3 = sqlCommand.ExecuteReader();
                     if (sqlDataReader3.Read())
                     {
-                        num = drdouble(sqlDataReader3["Desconto1"]);
-                        num2 = drdouble(sqlDataReader3["Desconto2"]);
-                        num3 = drdouble(sqlDataReader3["Desconto3"]);
+                        num4 = drdouble(sqlDataReader3["Desconto1"]);
+                        num5 = drdouble(sqlDataReader3["Desconto2"]);
+                        num6 = drdouble(sqlDataReader3["Desconto3"]);
                     }
                     sqlDataReader3.Close();
                     sqlDataReader3.Dispose();
@@ -2697,9 +2694,9 @@ namespace VerbaPadServiceConfig
                             {
                                 num9 -= drdouble(sqlDataReader["QuantNormal"]);
                             }
-                            else if (sqlDataReader["AfectaStk"].ToString() == "S+")
+                            else if (sqlDataReader["AfectaStk"].ToString() == "S-")
                             {
-                                num9 -= drdouble(sqlDataReader["QuantNormal"]);
+                                num9 += drdouble(sqlDataReader["QuantNormal"]);
                             }
                             else if (sqlDataReader["AfectaStk"].ToString() == "E+")
                             {

@@ -44,12 +44,11 @@ namespace SqlServerStandIn
         {
             lock (this.made)
             {
-                SqliteConnection connection = new SqliteConnection(string.Format("Data Source={0}", Path.Combine(this.folder, name + ".db")));
+                SqliteConnection connection = new SqliteConnection(string.Format("Data Source={0};Journal Mode=WAL", Path.Combine(this.folder, name + ".db")));
                 connection.Open();
                 Execute(connection, "PRAGMA busy_timeout = 10000");
                 if (this.made.Add(name))
                 {
-                    Execute(connection, "PRAGMA journal_mode = WAL");
                     this.tables.ForEach(sql => Execute(connection, sql));
                 }
                 return connection;

@@ -75,6 +75,10 @@ namespace SqlServerStandIn
                     this.Send(response.ToArray());
                 }
             }
+            catch (Exception ex) when (!(ex is IOException))
+            {
+                Console.WriteLine(ex);
+            }
             catch (IOException)
             {
             }
