@@ -2075,7 +2075,7 @@ namespace VerbaPadServiceConfig
 						{
 							refHash.Substring(0, 1),
 							refHash.Substring(10, 1),
-							refHash.Substring(21, 1),
+							refHash.Substring(20, 1),
 							refHash.Substring(30, 1)
 						});
                         if (num2 == 1)
