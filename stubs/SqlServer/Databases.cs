@@ -55,15 +55,11 @@ namespace SqlServerStandIn
             }
         }
 
-        // The SELECT of a stored procedure; it sets its output parameters as "@name = expression".
+        // The SELECT of a stored procedure, null for an unknown one; it sets its output parameters as "@name = expression".
         public string Procedure(string name)
         {
             string body;
-            if (!this.procedures.TryGetValue(name, out body))
-            {
-                throw new InvalidOperationException(string.Format("Could not find stored procedure '{0}'.", name));
-            }
-            return body;
+            return this.procedures.TryGetValue(name, out body) ? body : null;
         }
 
         // Rewrites the T-SQL forms that the module uses into SQLite's SQL. [bracketed] names SQLite takes as they are.

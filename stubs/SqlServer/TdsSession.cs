@@ -68,19 +68,15 @@ namespace SqlServerStandIn
                     {
                         this.Transaction(w, BitConverter.ToUInt16(message, BitConverter.ToInt32(message, 0)));
                     }
-                    else if (type == 0x06)
-                    {
-                        WriteDone(w, Done, 0x20, 0);
-                    }
                     this.Send(response.ToArray());
                 }
             }
-            catch (Exception ex) when (!(ex is IOException))
+            catch (Exception ex)
             {
-                Console.WriteLine(ex);
-            }
-            catch (IOException)
-            {
+                if (!(ex is IOException))
+                {
+                    Console.WriteLine(ex);
+                }
             }
             finally
             {
@@ -200,8 +196,9 @@ namespace SqlServerStandIn
             {
                 parameters.Add(ReadParameter(message, ref pos));
             }
-            if (procedure == "#10" || procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
+            if (procedure == "#10")
             {
+                // sp_executesql: the statement, the declaration of its parameters, then their values.
                 if (this.Run(w, (string)parameters[0].Value, parameters.Skip(2).ToList(), DoneInProc) == null)
                 {
                     return;
@@ -211,14 +208,10 @@ namespace SqlServerStandIn
                 WriteDone(w, DoneProc, 0, 0);
                 return;
             }
-            string body;
-            try
+            string body = this.databases.Procedure(procedure);
+            if (body == null)
             {
-                body = this.databases.Procedure(procedure);
-            }
-            catch (InvalidOperationException ex)
-            {
-                WriteError(w, 2812, ex.Message);
+                WriteError(w, 2812, string.Format("Could not find stored procedure '{0}'.", procedure));
                 WriteDone(w, DoneProc, 0x02, 0);
                 return;
             }
@@ -239,7 +232,7 @@ namespace SqlServerStandIn
                     WriteBVarChar(w, parameters[i].Name);
                     w.Write((byte)1);
                     w.Write(0);
-                    w.Write((ushort)0x0009);
+                    w.Write((ushort)0x0001);
                     char kind = Kind(value);
                     WriteTypeInfo(w, kind);
                     WriteValue(w, kind, value);
@@ -268,8 +261,8 @@ namespace SqlServerStandIn
                             bool found = reader.Read();
                             return parameters.Where(p => p.Output).Select(p => Column(reader, p.Name)).Select(i => found && i >= 0 ? reader.GetValue(i) : DBNull.Value).ToArray();
                         }
-                        bool more = true;
-                        while (more)
+                        bool more;
+                        do
                         {
                             bool rows = reader.FieldCount > 0;
                             long count = rows ? this.WriteRows(w, reader) : Math.Max(reader.RecordsAffected, 0);
@@ -279,6 +272,7 @@ namespace SqlServerStandIn
                                 WriteDone(w, (byte)done, (ushort)(0x10 | (more ? 0x01 : 0)), count, rows ? (ushort)0xC1 : (ushort)0xC5);
                             }
                         }
+                        while (more);
                         return new object[0];
                     }
                 }
@@ -333,11 +327,11 @@ namespace SqlServerStandIn
             {
                 return 'A';
             }
-            if (value is long || value is int || value is short || value is byte || value is bool)
+            if (value is long || value is int)
             {
                 return 'I';
             }
-            return value is double || value is float || value is decimal ? 'F' : 'T';
+            return value is double || value is decimal ? 'F' : 'T';
         }
 
         private static void WriteTypeInfo(BinaryWriter w, char kind)
@@ -376,7 +370,7 @@ namespace SqlServerStandIn
             }
             else
             {
-                byte[] text = Encoding.Unicode.GetBytes(value is DateTime ? ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss") : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+                byte[] text = Encoding.Unicode.GetBytes(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
                 w.Write((ulong)text.Length);
                 if (text.Length > 0)
                 {
@@ -393,7 +387,7 @@ namespace SqlServerStandIn
             pos += 1 + (m[pos] * 2);
             parameter.Output = (m[pos++] & 0x01) != 0;
             byte type = m[pos++];
-            if (type == 0x26 || type == 0x6D || type == 0x6E || type == 0x68)
+            if (type == 0x26 || type == 0x6E)
             {
                 int length = m[pos + 1];
                 pos += 2;
@@ -446,18 +440,14 @@ namespace SqlServerStandIn
             return data;
         }
 
+        // INTN (int or bigint) or MONEYN (money: the high then the low half of ten-thousandths).
         private static object Number(byte type, byte[] m, int pos, int length)
         {
-            if (type == 0x6D)
-            {
-                return length == 4 ? BitConverter.ToSingle(m, pos) : BitConverter.ToDouble(m, pos);
-            }
             if (type == 0x6E)
             {
-                long money = length == 4 ? BitConverter.ToInt32(m, pos) : ((long)BitConverter.ToInt32(m, pos) << 32) | BitConverter.ToUInt32(m, pos + 4);
-                return money / 10000.0;
+                return (((long)BitConverter.ToInt32(m, pos) << 32) | BitConverter.ToUInt32(m, pos + 4)) / 10000.0;
             }
-            return length == 1 ? m[pos] : length == 2 ? BitConverter.ToInt16(m, pos) : length == 4 ? BitConverter.ToInt32(m, pos) : BitConverter.ToInt64(m, pos);
+            return length == 4 ? BitConverter.ToInt32(m, pos) : BitConverter.ToInt64(m, pos);
         }
 
         private static void WriteToken(BinaryWriter w, byte token, Action<BinaryWriter> body)
