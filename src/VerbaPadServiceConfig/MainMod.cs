@@ -492,7 +492,7 @@ namespace VerbaPadServiceConfig
             {
                 return curVal;
             }
-            text3 = Convert.ToString(System.Math.Floor(curVal)).Trim();
+            text3 = Convert.ToString(System.Math.Truncate(curVal)).Trim();
             text4 = curVal.ToString("R");
             num2 = text4.Length - text3.Length - 1;
             if (num5 > num2)
@@ -503,15 +503,7 @@ namespace VerbaPadServiceConfig
             {
                 return curVal;
             }
-            string text5 = (curVal - System.Math.Floor(curVal)).ToString("R");
-            if (!text5.StartsWith("-"))
-            {
-                text2 = text5.Substring(2);
-            }
-            else
-            {
-                text2 = text5.Substring(3);
-            }
+            text2 = text4.Substring(text4.Length - num2);
             num4 = drdouble(text2.Substring(0, num5));
             num3 = Convert.ToDouble(text2.Substring(num5, num2 - num5));
             text = text3;
@@ -537,7 +529,7 @@ namespace VerbaPadServiceConfig
                 if (num6 == 2)
                 {
                     string text9 = string.Format("{0}.{1}", text, text2.Substring(0, num5));
-                    double result = Convert.ToDouble(text9);
+                    double result = drdouble(text9);
                     return result;
                 }
                 if (num6 == 3)
@@ -549,15 +541,15 @@ namespace VerbaPadServiceConfig
                         {
                             num4 = 0.0;
                             string text10 = string.Format("{0}.{1}", Convert.ToDouble(text) + 1.0, num4);
-                            double result = Convert.ToDouble(text10);
+                            double result = drdouble(text10);
                             return result;
                         }
                     }
                     string text11 = string.Format("{0}.{1}", Convert.ToDouble(text), Zerar(num4.ToString(), num5, "0"));
-                    return Convert.ToDouble(text11);
+                    return drdouble(text11);
                 }
-                string text12 = string.Format("{0}.{1}", Convert.ToDouble(text), num4);
-                return Convert.ToDouble(text12);
+                string text12 = string.Format("{0}.{1}", Convert.ToDouble(text), Zerar(num4.ToString(), num5, "0"));
+                return drdouble(text12);
             }
             if (num6 == 1)
             {
@@ -571,7 +563,7 @@ namespace VerbaPadServiceConfig
             if (num6 == 2)
             {
                 string text13 = string.Format("{0}.{1}", text, text2.Substring(0, num5));
-                double result = Convert.ToDouble(text13);
+                double result = drdouble(text13);
                 return result;
             }
             if (num6 == 3)
@@ -579,14 +571,14 @@ namespace VerbaPadServiceConfig
                 if (num3 > 0.0)
                 {
                     string text14 = string.Format("{0}.{1}", text, num4);
-                    double result = Convert.ToDouble(text14) + 1;
+                    double result = drdouble(text14) + 1;
                     return result;
                 }
                 string text15 = string.Format("{0}.{1}", text, num4);
-                return Convert.ToDouble(text15);
+                return drdouble(text15);
             }
             string text16 = string.Format("{0}.{1}", text, num4);
-            return Convert.ToDouble(text16);
+            return drdouble(text16);
         }
 
         private static string Right_String(string str, int comp)
@@ -944,6 +936,7 @@ namespace VerbaPadServiceConfig
                     {
                         result = drdouble(sqlDataReader4["UltPrecoCompra"]);
                     }
+                    sqlDataReader4.Close();
                 }
             }
             catch (Exception ex)
@@ -1300,7 +1293,7 @@ namespace VerbaPadServiceConfig
                 List<TabDescontosArray> list = new List<TabDescontosArray>();
                 for (int i = 0; i <= num; i++)
                 {
-                    list.Add(new TabDescontosArray());
+                    list.Add(new TabDescontosArray(int.MaxValue, 0, int.MaxValue));
                 }
                 sqlCommand.Parameters.Clear();
                 sqlCommand.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = Cliente;
@@ -2593,7 +2586,7 @@ namespace VerbaPadServiceConfig
                 if (Data.Trim().Length != 0)
                 {
                     sqlCommand2.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = Data;
-                    stringBuilder.Append(" and MovProduto.Data <=@Data");
+                    stringBuilder.Append(" and MovProduto.Data <=@Data ");
                 }
                 if (NumRegisto != 0)
                 {
@@ -2710,7 +2703,7 @@ namespace VerbaPadServiceConfig
                             {
                                 num7 = num10 * num9;
                                 num9 -= drdouble(sqlDataReader["QuantNormal"]);
-                                num8 = drdouble(sqlDataReader["ValorIliq"]) - drdouble(sqlDataReader["TotalDesconto"]) + drdouble(sqlDataReader["ValDespesa"]) - drdouble(sqlDataReader["MCalculoFacturaDesconto"]) * -1.0;
+                                num8 = (drdouble(sqlDataReader["ValorIliq"]) - drdouble(sqlDataReader["TotalDesconto"]) + drdouble(sqlDataReader["ValDespesa"]) - drdouble(sqlDataReader["MCalculoFacturaDesconto"])) * -1.0;
                                 num10 = 0.0;
                                 num10 = (num7 + num8) / num9;
                             }
@@ -2805,7 +2798,7 @@ namespace VerbaPadServiceConfig
                                 num12 -= drdouble(sqlDataReader["QuantNormal"]);
                                 num7 = num10 * num9;
                                 num9 -= drdouble(sqlDataReader["QuantNormal"]);
-                                num8 = drdouble(sqlDataReader["ValorIliq"]) - drdouble(sqlDataReader["TotalDesconto"]) + drdouble(sqlDataReader["ValDespesa"]) - drdouble(sqlDataReader["MCalculoFacturaDesconto"]) * -1.0;
+                                num8 = (drdouble(sqlDataReader["ValorIliq"]) - drdouble(sqlDataReader["TotalDesconto"]) + drdouble(sqlDataReader["ValDespesa"]) - drdouble(sqlDataReader["MCalculoFacturaDesconto"])) * -1.0;
                                 if (num9 < 0.0)
                                 {
                                     num9 = 0.0;
@@ -2814,6 +2807,7 @@ namespace VerbaPadServiceConfig
                                 num10 = (num7 + num8) / num9;
                             }
                         }
+                        sqlDataReader.Close();
                         if (Afecta == "E+")
                         {
                             if (num12 <= 0.0)
@@ -3209,6 +3203,7 @@ namespace VerbaPadServiceConfig
                 {
                     flag2 = true;
                 }
+                sqlDataReader.Close();
             }
             catch (Exception ex)
             {
@@ -3496,7 +3491,7 @@ namespace VerbaPadServiceConfig
             int num8 = list.Count;
             if (num8 * num5 > bitmap.Height - num2)
             {
-                num8 = 100 / num5;
+                num8 = (bitmap.Height - num2) / num5;
             }
             float num9 = (float)(bitmap.Height / 2 - num5 * num8 / 2);
             for (int i = 0; i < num8; i++)

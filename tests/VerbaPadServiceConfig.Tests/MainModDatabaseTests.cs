@@ -44,6 +44,7 @@ namespace VerbaPadServiceConfig.Tests
                 Assert.Equal(0, MainMod.GetPrecosProdutos(conn, "UD", "C", "C1", "P1", out precario));
                 Assert.Equal(0, precario);
                 Assert.Equal(7, MainMod.GetPrecosProdutos(conn, "UP", "F", "F1", "P1", out precario));
+                Assert.Equal(11, MainMod.GetPrecosProdutos(conn, "UP", "C", "C1", "P1", out precario), 6);
             }
         }
 
@@ -114,6 +115,12 @@ namespace VerbaPadServiceConfig.Tests
             Assert.Equal("P", found.PrecoValor);
             Assert.Equal(9.5, found.Preco);
             Assert.Equal("N", VerTabDescontos(db, "", "2027-01-10", "10:00").Encontrou);
+            using (SqlConnection conn = Open(db))
+            {
+                Execute(conn, "update TabDescontos set DataInicial = '2024-06-01', DataFinal = '2024-06-30', HoraIni = '08:00', HoraFim = '12:00', PrecoDigit = 6");
+            }
+            found = VerTabDescontos(db, "", "2024-06-15", "10:00");
+            Assert.Equal(new object[] { "S", 6.0 }, new object[] { found.Encontrou.Substring(0, 1), found.Preco });
         }
 
         [Fact]
@@ -130,6 +137,8 @@ namespace VerbaPadServiceConfig.Tests
                 Execute(conn, row, "DC", "D", "", "S", "");
                 Execute(conn, row, "DP", "D", "", "", "S");
                 Execute(conn, row, "TT", "T", "1", "", "");
+                Execute(conn, row, "FAC", "D", "", "S", "");
+                Execute(conn, "insert into TabDescontos (Cliente, Produto, Tipo, DataInicial, DataFinal, HoraIni, HoraFim, ControloQuant, PrecoDesc, PrecoDigit) values ('C1', 'P1', 'FAC', '2026-06-01', '2026-06-30', '00:00', '00:00', 0, 'P', 6)");
             }
             TabDescontos t = VerTabDescontos(db, "PR", "2026-06-15", "10:00");
             Assert.Equal(new object[] { "P", 8.0, "3" }, new object[] { t.PrecoValor, t.Preco, t.Precario });
@@ -140,6 +149,8 @@ namespace VerbaPadServiceConfig.Tests
             t = VerTabDescontos(db, "TT", "2026-06-15", "10:00");
             Assert.Equal(new object[] { "T", 10.0, 7.0, 2.0 }, new object[] { t.PrecoValor, t.Preco, t.Descontos[0], t.Descontos[1] });
             Assert.StartsWith("S", t.Encontrou);
+            t = VerTabDescontos(db, "FAC", "2026-08-15", "10:00");
+            Assert.Equal(new object[] { "S", 10.0, 5.0, 1.0 }, new object[] { t.Encontrou.Substring(0, 1), t.Descontos[0], t.Descontos[1], t.Descontos[2] });
         }
 
         [Fact]
@@ -226,21 +237,23 @@ namespace VerbaPadServiceConfig.Tests
             {
                 SeedCosts(conn, 2, "('P1', '2026-01-01', 'E+', 10, 100, 0, 0, 0), ('P1', '2026-01-02', 'S+', 4, 0, 0, 0, 0), ('P1', '2026-01-03', 'S-', 2, 0, 0, 0, 0)");
                 Assert.Equal(11.5, MainMod.CalcPMC(conn, "P1", "E+", 13, 8, "", 0, 0, ""), 6);
+                Assert.Equal(164.0 / 14, MainMod.CalcPMC(conn, "P1", "E+", 13, 8, "2026-01-02", 0, 0, ""), 6);
+                Execute(conn, "insert into MovProduto (Codigo, Data, AfectaStk, QuantNormal, ValorIliq, TotalDesconto, ValDespesa, CalculoFacturaDesconto) values ('P1', '2026-01-04', 'E-', 2, 40, 0, 0, 0)");
+                Assert.Equal(40.0 / 6, MainMod.CalcPMC(conn, "P1", "", 0, 0, "", 0, 0, ""), 6);
             }
         }
 
         [Fact]
         public void CalcPMC_Formula3_StartsAgainWhenTheStockRunsOut()
         {
-            string db = NewName();
-            using (SqlConnection conn = Open(db))
+            using (SqlConnection conn = Open())
             {
-                SeedCosts(conn, 3, "('P1', '2026-01-01', 'E+', 10, 100, 0, 0, 0), ('P1', '2026-01-02', 'S+', 15, 0, 0, 0, 0), ('P1', '2026-01-03', 'E+', 10, 120, 0, 0, 0)");
-                Assert.Equal(12, MainMod.CalcPMC(conn, "P1", "", 0, 0, "", 0, 0, ""), 6);
-            }
-            using (SqlConnection conn = Open(db))
-            {
-                Assert.Equal(15, MainMod.CalcPMC(conn, "P1", "E+", 0, 0, "", 0, 30, ""), 6);
+                SeedCosts(conn, 3, "('P1', '2026-01-01', 'E+', 10, 100, 0, 0, 0), ('P1', '2026-01-02', 'S+', 15, 0, 0, 0, 0), ('P1', '2026-01-03', 'E+', 10, 120, 0, 0, 0), ('P1', '2026-01-04', 'E-', 2, 40, 0, 0, 0)");
+                Assert.Equal(10, MainMod.CalcPMC(conn, "P1", "", 0, 0, "2026-01-02", 0, 0, ""), 6);
+                Assert.Equal(12, MainMod.CalcPMC(conn, "P1", "", 0, 0, "2026-01-03", 0, 0, ""), 6);
+                Assert.Equal(15, MainMod.CalcPMC(conn, "P1", "E+", 0, 0, "2026-01-03", 0, 30, ""), 6);
+                Assert.Equal(10, MainMod.CalcPMC(conn, "P1", "", 0, 0, "", 0, 0, ""), 6);
+                Assert.Equal(3, MainMod.GetSaldoProduto(conn, "P1", ""));
             }
         }
 
@@ -326,8 +339,7 @@ namespace VerbaPadServiceConfig.Tests
         [Fact]
         public void FiscalRules_ForACompanyInPortugal_ApplyTheSimplifiedInvoiceLimits()
         {
-            string db = NewName();
-            using (SqlConnection conn = Open(db))
+            using (SqlConnection conn = Open())
             {
                 SeedFiscal(conn, "PT", 1, 1);
                 double bens = 0, servicos = 0;
@@ -338,13 +350,11 @@ namespace VerbaPadServiceConfig.Tests
                 Assert.Equal(new[] { 1000.0, 100.0 }, new[] { bens, servicos });
                 Assert.True(MainMod.VerSePedeSujeitoPassivo(conn, "FS", ref isFs));
                 Assert.True(isFs);
-            }
-            int sujeito = -1;
-            string msg = "";
-            using (SqlConnection conn = Open(db))
-            {
+                int sujeito = -1;
+                string msg = "";
                 Assert.True(MainMod.CheckLimitesFS(conn, "FS", "C0", "23", "", "", "", 900, ref sujeito, ref msg));
                 Assert.Equal(0, sujeito);
+                Assert.False(MainMod.CheckLimitesFS(conn, "FS", "C0", "23", "", "", "", 1001, ref sujeito, ref msg));
             }
         }
 
@@ -441,6 +451,7 @@ namespace VerbaPadServiceConfig.Tests
                 Assert.Equal(2.35, MainMod.Arredonda_Valores(conn, "C", "C1", 2.345, MainMod.TipoArredondamento.Valor_Iliquido, 4, false));
                 Assert.Equal(2.345, MainMod.Arredonda_Valores(conn, "C", "C1", 2.3456, MainMod.TipoArredondamento.Valor_IVA, 4, false));
                 Assert.Equal(2.34, MainMod.Arredonda_Valores(conn, "C", "C1", 2.3456, MainMod.TipoArredondamento.Valor_IVA, 2, false));
+                Assert.Equal(-1.12, MainMod.Arredonda_Valores(conn, "C", "C1", -1.125, MainMod.TipoArredondamento.Valor_IVA, 2, false));
                 Assert.Equal(2.3456, MainMod.Arredonda_Valores(conn, "C", "C1", 2.3456, MainMod.TipoArredondamento.ValorProdutos_Iliquido, 4, false));
                 Assert.Equal(2.35, MainMod.Arredonda_Valores(conn, "C", "C1", 2.3456, MainMod.TipoArredondamento.ValorProdutos_Iliquido, 4, true));
                 Assert.Equal(2.4, MainMod.Arredonda_Valores(conn, "F", "F1", 2.31, MainMod.TipoArredondamento.Valor_Iliquido, 4, false));

@@ -11,6 +11,10 @@ namespace VerbaPadServiceConfig.Tests
     {
         [Theory]
         [InlineData(2.345, 2, 1, 2.35)]
+        [InlineData(2.045, 2, 1, 2.05)]
+        [InlineData(-2.045, 2, 2, -2.04)]
+        [InlineData(2.041, 2, 3, 2.05)]
+        [InlineData(5.0625, 2, 0, 5.06)]
         [InlineData(2.999, 2, 2, 2.99)]
         [InlineData(2.045, 2, 2, 2.04)]
         [InlineData(2.341, 2, 3, 2.35)]
@@ -87,6 +91,8 @@ namespace VerbaPadServiceConfig.Tests
                 Assert.Equal(-1234.5, MainMod.drdouble("EUR -1234.5"));
                 Assert.Equal("12.5", MainMod.AlteraSepValorParaPonto("12,5"));
                 Assert.Equal("12,5", MainMod.AlteraSepValorParaSistema("12.5"));
+                Assert.Equal(1.12, MainMod.ArredondaVal(1.125, 2, 2));
+                Assert.Equal(2.05, MainMod.ArredondaVal(2.041, 2, 3));
             }
             finally
             {
@@ -170,6 +176,8 @@ namespace VerbaPadServiceConfig.Tests
                 return rows;
             };
             Assert.True(textRows(twoLines) > textRows(oneLine) * 3 / 2);
+            Bitmap tooLong = (Bitmap)MainMod.DrawButton(120, 40, new Font(FontFamily.GenericSansSerif, 14, FontStyle.Bold), "Gravar configuração do serviço VerbaPad", Color.Navy, Color.Black, Color.White);
+            Assert.True(textRows(tooLong) > textRows(oneLine));
         }
 
         [Fact]
