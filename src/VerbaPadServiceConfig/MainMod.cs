@@ -508,7 +508,6 @@ namespace VerbaPadServiceConfig
             num3 = Convert.ToDouble(text2.Substring(num5, num2 - num5));
             text = text3;
             string text6 = num4.ToString();
-            string text7 = num3.ToString();
             if (num5 > 0)
             {
                 if (num6 == 1)
