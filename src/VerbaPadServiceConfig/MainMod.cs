@@ -1287,6 +1287,8 @@ namespace VerbaPadServiceConfig
                 if (num <= 0)
                 {
                     sqlCommand.Dispose();
+                    sqlConnection.Close();
+                    sqlConnection.Dispose();
                     return result;
                 }
                 List<TabDescontosArray> list = new List<TabDescontosArray>();
@@ -1553,6 +1555,8 @@ namespace VerbaPadServiceConfig
             }
             catch (Exception ex)
             {
+                sqlConnection.Close();
+                sqlConnection.Dispose();
                 throw ex;
             }
             retEncontrou = string.Format("{0}{1}", retEncontrou, text);

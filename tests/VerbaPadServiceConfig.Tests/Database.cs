@@ -1,5 +1,7 @@
 using System;
 using System.Data.SqlClient;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using VerbaPadServiceConfig;
@@ -12,14 +14,15 @@ namespace VerbaPadServiceConfig.Tests
     {
         public static readonly string Server = Environment.GetEnvironmentVariable("VERBAPAD_SQLSERVER") ?? "127.0.0.1,14330";
 
+        private static readonly string Port = Server.Contains(",") ? Server.Split(',')[1] : "1433";
+
         static Database()
         {
-            string[] parts = Server.Split(',');
-            string port = parts.Length > 1 ? parts[1] : "1433";
-            if (!Listening(parts[0], port))
+            string host = Server.Split(',')[0];
+            if (!Listening(host, Port))
             {
-                new Thread(() => SqlServerStandIn.Program.Main(new[] { port })) { IsBackground = true }.Start();
-                for (int i = 0; i < 100 && !Listening(parts[0], port); i++)
+                new Thread(() => SqlServerStandIn.Program.Main(new[] { Port })) { IsBackground = true }.Start();
+                for (int i = 0; i < 100 && !Listening(host, Port); i++)
                 {
                     Thread.Sleep(100);
                 }
@@ -37,6 +40,12 @@ namespace VerbaPadServiceConfig.Tests
             {
                 return false;
             }
+        }
+
+        // The connections that this process holds open to the server, those waiting in the pool included.
+        public static int Connections()
+        {
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.State == TcpState.Established && c.RemoteEndPoint.Port.ToString() == Port);
         }
 
         public static string NewName()

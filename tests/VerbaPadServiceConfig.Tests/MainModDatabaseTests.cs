@@ -104,6 +104,12 @@ namespace VerbaPadServiceConfig.Tests
         public void VerTabDescontos_FindsTheCustomersSpecialPrice_ForTheDateAndHour()
         {
             string db = NewName();
+            int open = Connections();
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.Equal("N", VerTabDescontos(db, "", "2026-06-15", "10:00").Encontrou);
+            }
+            Assert.Equal(1, Connections() - open);
             using (SqlConnection conn = Open(db))
             {
                 Execute(conn, "insert into Clientes (Codigo, Desconto1, Desconto2, Desconto3) values ('C1', 10, 5, 1)");
