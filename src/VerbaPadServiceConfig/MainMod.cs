@@ -235,7 +235,7 @@ namespace VerbaPadServiceConfig
                 directories = directoryInfo3.GetDirectories();
                 foreach (DirectoryInfo directoryInfo5 in directories)
                 {
-                    if (directoryInfo5.Name.ToLower() == "VerbaPadService")
+                    if (directoryInfo5.Name.ToLower() == "verbapadservice")
                     {
                         directoryInfo2 = directoryInfo5;
                     }
@@ -249,9 +249,10 @@ namespace VerbaPadServiceConfig
             catch
             {
             }
+            XmlTextReader xmlTextReader = null;
             try
             {
-                XmlTextReader xmlTextReader = new XmlTextReader(string.Format("{0}\\VerbaPadServiceConfig.xml", directoryInfo2.FullName));
+                xmlTextReader = new XmlTextReader(string.Format("{0}\\VerbaPadServiceConfig.xml", directoryInfo2.FullName));
                 xmlTextReader.XmlResolver = null;
                 string text3;
                 string text2;
@@ -293,6 +294,10 @@ namespace VerbaPadServiceConfig
             }
             catch (Exception)
             {
+                if (xmlTextReader != null)
+                {
+                    xmlTextReader.Close();
+                }
             }
             return result;
         }
@@ -839,11 +844,11 @@ namespace VerbaPadServiceConfig
                 sqlDataReader.Dispose();
                 return text;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 conn.Close();
                 conn.Dispose();
-                text = string.Format("exp_{0}", text);
+                text = string.Format("exp_{0}", ex.Message);
                 return text;
             }
         }
@@ -2657,10 +2662,13 @@ namespace VerbaPadServiceConfig
                         num2 -= Quantidade;
                         num3 -= Quantidade * PrecoCusto;
                     }
-                    result = num3 / num2;
-                    result -= num4 / num2;
-                    result += num5 / num2;
-                    result -= num6 / num2;
+                    if (num2 != 0.0)
+                    {
+                        result = num3 / num2;
+                        result -= num4 / num2;
+                        result += num5 / num2;
+                        result -= num6 / num2;
+                    }
                 }
 
                 else
@@ -2700,7 +2708,10 @@ namespace VerbaPadServiceConfig
                                 num9 += drdouble(sqlDataReader["QuantNormal"]);
                                 num8 = drdouble(sqlDataReader["ValorIliq"]) - drdouble(sqlDataReader["TotalDesconto"]) + drdouble(sqlDataReader["ValDespesa"]) - drdouble(sqlDataReader["MCalculoFacturaDesconto"]);
                                 num10 = 0.0;
-                                num10 = (num7 + num8) / num9;
+                                if (num9 != 0.0)
+                                {
+                                    num10 = (num7 + num8) / num9;
+                                }
                             }
                             else if (sqlDataReader["AfectaStk"].ToString() == "E-")
                             {
@@ -2708,7 +2719,10 @@ namespace VerbaPadServiceConfig
                                 num9 -= drdouble(sqlDataReader["QuantNormal"]);
                                 num8 = (drdouble(sqlDataReader["ValorIliq"]) - drdouble(sqlDataReader["TotalDesconto"]) + drdouble(sqlDataReader["ValDespesa"]) - drdouble(sqlDataReader["MCalculoFacturaDesconto"])) * -1.0;
                                 num10 = 0.0;
-                                num10 = (num7 + num8) / num9;
+                                if (num9 != 0.0)
+                                {
+                                    num10 = (num7 + num8) / num9;
+                                }
                             }
                         }
                         sqlDataReader.Close();
@@ -2719,7 +2733,10 @@ namespace VerbaPadServiceConfig
                             num9 += Quantidade;
                             num8 = Quantidade * PrecoCusto;
                             num10 = 0.0;
-                            num10 = (num7 + num8) / num9;
+                            if (num9 != 0.0)
+                            {
+                                num10 = (num7 + num8) / num9;
+                            }
                         }
                         if (Afecta == "E-")
                         {
@@ -2727,7 +2744,10 @@ namespace VerbaPadServiceConfig
                             num9 -= Quantidade;
                             num8 = Quantidade * PrecoCusto * -1.0;
                             num10 = 0.0;
-                            num10 = (num7 + num8) / num9;
+                            if (num9 != 0.0)
+                            {
+                                num10 = (num7 + num8) / num9;
+                            }
                         }
                         result = num10;
                     }
@@ -2790,7 +2810,10 @@ namespace VerbaPadServiceConfig
                                     num9 = 0.0;
                                 }
                                 num10 = 0.0;
-                                num10 = (num7 + num8) / num9;
+                                if (num9 != 0.0)
+                                {
+                                    num10 = (num7 + num8) / num9;
+                                }
                             }
                             else if (sqlDataReader["AfectaStk"].ToString() == "E-")
                             {
@@ -2807,7 +2830,10 @@ namespace VerbaPadServiceConfig
                                     num9 = 0.0;
                                 }
                                 num10 = 0.0;
-                                num10 = (num7 + num8) / num9;
+                                if (num9 != 0.0)
+                                {
+                                    num10 = (num7 + num8) / num9;
+                                }
                             }
                         }
                         sqlDataReader.Close();
@@ -2828,7 +2854,10 @@ namespace VerbaPadServiceConfig
                                 num8 = ValorIliq;
                             }
                             num10 = 0.0;
-                            num10 = (num7 + num8) / num9;
+                            if (num9 != 0.0)
+                            {
+                                num10 = (num7 + num8) / num9;
+                            }
                         }
                         if (Afecta == "E-")
                         {
@@ -2843,7 +2872,10 @@ namespace VerbaPadServiceConfig
                                 num8 = ValorIliq * -1.0;
                             }
                             num10 = 0.0;
-                            num10 = (num7 + num8) / num9;
+                            if (num9 != 0.0)
+                            {
+                                num10 = (num7 + num8) / num9;
+                            }
                         }
                         result = num10;
                     }
@@ -2898,7 +2930,7 @@ namespace VerbaPadServiceConfig
             {
                 throw ex;
             }
-            if (MainMod.ListaPaisesIgnoraFS.IndexOf(text.ToUpper()) >= 0)
+            if (MainMod.ListaPaisesIgnoraFS.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Contains(text.ToUpper()))
             {
                 result = false;
             }
@@ -3354,11 +3386,12 @@ namespace VerbaPadServiceConfig
             Bitmap bitmap = new Bitmap(img);
             MemoryStream memoryStream = new MemoryStream();
             bitmap.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Bmp);
+            bitmap.Dispose();
             if (ImagemVazia(img))
             {
                 return DBNull.Value;
             }
-            return memoryStream.GetBuffer();
+            return memoryStream.ToArray();
         }
 
         public static Image DBToImage(object imagefield)
@@ -3394,6 +3427,7 @@ namespace VerbaPadServiceConfig
                 Graphics graphics2 = Graphics.FromImage(bitmap);
                 graphics2.DrawImage(image2, new PointF((float)(maxWidth / 2) - (float)(image2.Width / 2), (float)(maxHeight / 2) - (float)(image2.Height / 2)));
                 graphics2.Dispose();
+                image2.Dispose();
                 image2 = bitmap;
             }
             return image2;
@@ -3417,6 +3451,8 @@ namespace VerbaPadServiceConfig
             imageAttributes.SetColorMatrix(newColorMatrix2);
             graphics.DrawImage(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height), 0, 0, bitmap.Width, bitmap.Height, GraphicsUnit.Pixel, imageAttributes);
             graphics.Dispose();
+            imageAttributes.Dispose();
+            bitmap.Dispose();
             return bitmap2;
         }
 
