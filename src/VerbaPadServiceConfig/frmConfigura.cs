@@ -113,7 +113,7 @@ namespace VerbaPadServiceConfig
                 foreach (var dir in dirs)
                 {
                     DirectoryInfo d = dir;
-                    if (d.Name.ToLower() == "VerbaPadService")
+                    if (d.Name.ToLower() == "verbapadservice")
                     {
                         dirOut = d;
                     }
@@ -127,9 +127,10 @@ namespace VerbaPadServiceConfig
             catch (Exception) { }
 
             bool bUrlReaded = false;
+            XmlTextReader reader = null;
             try
             {
-                XmlTextReader reader = new XmlTextReader(string.Format("{0}\\VerbaPadServiceConfig.xml", dirOut.FullName));
+                reader = new XmlTextReader(string.Format("{0}\\VerbaPadServiceConfig.xml", dirOut.FullName));
                 reader.XmlResolver = null;
                 string sNode = "";
                 string sNodeValue = "";
@@ -181,7 +182,13 @@ namespace VerbaPadServiceConfig
                 }
                 reader.Close();
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                if (reader != null)
+                {
+                    reader.Close();
+                }
+            }
             if(!bUrlReaded)
             {
                 this.txtJalridorURL.Text = "http://downloads.jalridor.example/pda/android/";
@@ -223,28 +230,29 @@ namespace VerbaPadServiceConfig
                         this.txtFilePath.Focus();
                         return;
                     }
-                    XmlTextWriter writer = new XmlTextWriter(Path.Combine(this.m_settingsdir, "VerbaPadServiceConfig.xml"), null);
-                    writer.WriteStartDocument();
-                    writer.WriteStartElement("Config");
-                    writer.WriteElementString("HostName", sHost);
-                    writer.WriteElementString("portnumber", nPorto.ToString());
-                    writer.WriteElementString("FilePath", sFilePath);
-                    writer.WriteElementString("elsifurl", sJalridorURL);
-                    writer.WriteEndDocument();
-                    writer.Close();
+                    using (XmlTextWriter writer = new XmlTextWriter(Path.Combine(this.m_settingsdir, "VerbaPadServiceConfig.xml"), null))
+                    {
+                        writer.WriteStartDocument();
+                        writer.WriteStartElement("Config");
+                        writer.WriteElementString("HostName", sHost);
+                        writer.WriteElementString("portnumber", nPorto.ToString());
+                        writer.WriteElementString("FilePath", sFilePath);
+                        writer.WriteElementString("elsifurl", sJalridorURL);
+                        writer.WriteEndDocument();
+                    }
                     if (this.optServiceStart.Checked)
                     {
                         this.tmrRefreshService.Enabled = false;
-                        this.srvCont.Stop();
                         try
                         {
+                            this.srvCont.Stop();
                             this.srvCont.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 15));
                         }
                         catch
                         { }
-                        this.srvCont.Start();
                         try
                         {
+                            this.srvCont.Start();
                             this.srvCont.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 15));
                         }
                         catch
