@@ -953,6 +953,10 @@ namespace VerbaPadServiceConfig
         private static double GetPrecoPro(SqlConnection conn, string Produto, int RetPrecario)
         {
             double result = 0.0;
+            if (RetPrecario == 0)
+            {
+                return result;
+            }
             StringBuilder stringBuilder = new StringBuilder();
             SqlCommand objeto = new SqlCommand();
             objeto.Connection = conn;
@@ -1272,6 +1276,8 @@ namespace VerbaPadServiceConfig
             retDescontoValor = 0;
             string text = "";
             SqlConnection sqlConnection = new SqlConnection(ConnStrManual(sqlServer, dbName, Login, pwd));
+            SqlConnection sqlConnection2 = null;
+            SqlConnection sqlConnection3 = null;
             try
             {
                 sqlConnection.Open();
@@ -1397,7 +1403,7 @@ namespace VerbaPadServiceConfig
                     {
                         text = "/";
                     }
-                    SqlConnection sqlConnection2 = new SqlConnection(ConnStrManual(sqlServer, dbName, Login, pwd));
+                    sqlConnection2 = new SqlConnection(ConnStrManual(sqlServer, dbName, Login, pwd));
                     sqlConnection2.Open();
                     SqlCommand sqlCommand2 = new SqlCommand();
                     sqlCommand2.Connection = sqlConnection2;
@@ -1405,7 +1411,7 @@ namespace VerbaPadServiceConfig
                     sqlCommand2.CommandText = "select codigo,desconto1,desconto2,desconto3 from clientes  with (nolock) where codigo=@Cliente";
                     SqlDataReader sqlDataReader2 = sqlCommand2.ExecuteReader();
                     sqlDataReader2.Read();
-                    SqlConnection sqlConnection3 = new SqlConnection(ConnStrManual(sqlServer, dbName, Login, pwd));
+                    sqlConnection3 = new SqlConnection(ConnStrManual(sqlServer, dbName, Login, pwd));
                     sqlConnection3.Open();
                     SqlCommand sqlCommand3 = new SqlCommand();
                     sqlCommand3.Connection = sqlConnection3;
@@ -1562,6 +1568,14 @@ namespace VerbaPadServiceConfig
             {
                 sqlConnection.Close();
                 sqlConnection.Dispose();
+                if (sqlConnection2 != null)
+                {
+                    sqlConnection2.Dispose();
+                }
+                if (sqlConnection3 != null)
+                {
+                    sqlConnection3.Dispose();
+                }
                 throw ex;
             }
             retEncontrou = string.Format("{0}{1}", retEncontrou, text);

@@ -127,6 +127,16 @@ namespace VerbaPadServiceConfig.Tests
             }
             found = VerTabDescontos(db, "", "2024-06-15", "10:00");
             Assert.Equal(new object[] { "S", 6.0 }, new object[] { found.Encontrou.Substring(0, 1), found.Preco });
+            using (SqlConnection conn = Open(db))
+            {
+                Execute(conn, "delete from Clientes; update TabDescontos set PrecoDesc = 'D', DescCli = 'S'");
+            }
+            open = Connections();
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.ThrowsAny<Exception>(() => VerTabDescontos(db, "", "2024-06-15", "10:00"));
+            }
+            Assert.True(Connections() - open <= 2);
         }
 
         [Fact]
