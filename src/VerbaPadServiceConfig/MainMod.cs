@@ -477,112 +477,91 @@ namespace VerbaPadServiceConfig
 
         internal static double ArredondaVal(double valor, int decimais)
         {
-            double result = ArredondaVal(valor, decimais, 1);
-            return result;
+            return ArredondaVal(valor, decimais, 1);
         }
 
         internal static double ArredondaVal(double curVal, object CasasDec, object Tipo)
         {
-            double num = 0.0;
-            string text = "";
-            string text2 = "";
-            int num2 = 0;
-            double num3 = 0.0;
-            double num4 = 0.0;
-            string text3 = "";
-            string text4 = "";
-            int num5 = drint(CasasDec);
-            int num6 = drint(Tipo);
-            if (num6 == 4)
+            string strDecimais = "";
+            int intDecimaisValor = 0;
+            double curResto = 0.0;
+            double curDecimais = 0.0;
+            string strInteiro = "";
+            string strValor = "";
+            int intCasas = drint(CasasDec);
+            int intTipo = drint(Tipo);
+            if (intTipo == 4)
             {
                 return curVal;
             }
-            text3 = Convert.ToString(System.Math.Truncate(curVal)).Trim();
-            text4 = curVal.ToString("R");
-            num2 = text4.Length - text3.Length - 1;
-            if (num5 > num2)
+            strInteiro = Convert.ToString(System.Math.Truncate(curVal)).Trim();
+            strValor = curVal.ToString("R");
+            intDecimaisValor = strValor.Length - strInteiro.Length - 1;
+            if (intCasas > intDecimaisValor)
             {
-                num5 = num2;
+                intCasas = intDecimaisValor;
             }
-            if (num2 == num5)
+            if (intDecimaisValor == intCasas)
             {
                 return curVal;
             }
-            text2 = text4.Substring(text4.Length - num2);
-            num4 = drdouble(text2.Substring(0, num5));
-            num3 = Convert.ToDouble(text2.Substring(num5, num2 - num5));
-            text = text3;
-            string text6 = num4.ToString();
-            if (num5 > 0)
+            strDecimais = strValor.Substring(strValor.Length - intDecimaisValor);
+            curDecimais = drdouble(strDecimais.Substring(0, intCasas));
+            curResto = Convert.ToDouble(strDecimais.Substring(intCasas, intDecimaisValor - intCasas));
+            if (intCasas > 0)
             {
-                if (num6 == 1)
+                if (intTipo == 1)
                 {
-                    if (text2.EndsWith("5"))
+                    if (strDecimais.EndsWith("5"))
                     {
-                        double num7 = 0.0;
-                        string text8 = Zerar("1", num5 + 1, "0");
-                        text8 = string.Format("0.{0}", text8);
+                        string strAcerto = Zerar("1", intCasas + 1, "0");
+                        strAcerto = string.Format("0.{0}", strAcerto);
                         string numberDecimalSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
-                        text8 = text8.Replace(".", numberDecimalSeparator);
-                        num7 = drdouble(text8);
-                        curVal += num7;
+                        strAcerto = strAcerto.Replace(".", numberDecimalSeparator);
+                        curVal += drdouble(strAcerto);
                     }
-                    double result = System.Math.Round(curVal, num5);
-                    return result;
+                    return System.Math.Round(curVal, intCasas);
                 }
-                if (num6 == 2)
+                if (intTipo == 2)
                 {
-                    string text9 = string.Format("{0}.{1}", text, text2.Substring(0, num5));
-                    double result = drdouble(text9);
-                    return result;
+                    return drdouble(string.Format("{0}.{1}", strInteiro, strDecimais.Substring(0, intCasas)));
                 }
-                if (num6 == 3)
+                if (intTipo == 3)
                 {
-                    if (num3 > 0.0)
+                    if (curResto > 0.0)
                     {
-                        num4 += 1.0;
-                        if (Convert.ToDouble(Right_String(Zerar(num4.ToString(), num5, "0"), num5)) == 0.0)
+                        curDecimais += 1.0;
+                        if (Convert.ToDouble(Right_String(Zerar(curDecimais.ToString(), intCasas, "0"), intCasas)) == 0.0)
                         {
-                            num4 = 0.0;
-                            string text10 = string.Format("{0}.{1}", Convert.ToDouble(text) + 1.0, num4);
-                            double result = drdouble(text10);
-                            return result;
+                            curDecimais = 0.0;
+                            return drdouble(string.Format("{0}.{1}", Convert.ToDouble(strInteiro) + 1.0, curDecimais));
                         }
                     }
-                    string text11 = string.Format("{0}.{1}", Convert.ToDouble(text), Zerar(num4.ToString(), num5, "0"));
-                    return drdouble(text11);
+                    return drdouble(string.Format("{0}.{1}", Convert.ToDouble(strInteiro), Zerar(curDecimais.ToString(), intCasas, "0")));
                 }
-                string text12 = string.Format("{0}.{1}", Convert.ToDouble(text), Zerar(num4.ToString(), num5, "0"));
-                return drdouble(text12);
+                return drdouble(string.Format("{0}.{1}", Convert.ToDouble(strInteiro), Zerar(curDecimais.ToString(), intCasas, "0")));
             }
-            if (num6 == 1)
+            if (intTipo == 1)
             {
-                if (text2 == "5")
+                if (strDecimais == "5")
                 {
                     curVal += 0.01;
                 }
-                double result = System.Math.Round(curVal, num5);
-                return result;
+                return System.Math.Round(curVal, intCasas);
             }
-            if (num6 == 2)
+            if (intTipo == 2)
             {
-                string text13 = string.Format("{0}.{1}", text, text2.Substring(0, num5));
-                double result = drdouble(text13);
-                return result;
+                return drdouble(string.Format("{0}.{1}", strInteiro, strDecimais.Substring(0, intCasas)));
             }
-            if (num6 == 3)
+            if (intTipo == 3)
             {
-                if (num3 > 0.0)
+                if (curResto > 0.0)
                 {
-                    string text14 = string.Format("{0}.{1}", text, num4);
-                    double result = drdouble(text14) + 1;
-                    return result;
+                    return drdouble(string.Format("{0}.{1}", strInteiro, curDecimais)) + 1;
                 }
-                string text15 = string.Format("{0}.{1}", text, num4);
-                return drdouble(text15);
+                return drdouble(string.Format("{0}.{1}", strInteiro, curDecimais));
             }
-            string text16 = string.Format("{0}.{1}", text, num4);
-            return drdouble(text16);
+            return drdouble(string.Format("{0}.{1}", strInteiro, curDecimais));
         }
 
         private static string Right_String(string str, int comp)
