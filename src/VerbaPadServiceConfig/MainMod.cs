@@ -1098,10 +1098,6 @@ namespace VerbaPadServiceConfig
                 }
                 else if (CliFor == "F")
                 {
-                    string text = "";
-                    string text2 = "";
-                    string text3 = "";
-                    string text4 = "";
                     int num = 0;
                     sqlCommand.Connection = conn;
                     sqlCommand.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = Utilizador;
@@ -1741,7 +1737,6 @@ namespace VerbaPadServiceConfig
             int num = 0;
             string text = "";
             string text2 = "";
-            string text3 = "";
             bool flag = false;
             int num2 = 0;
             try
