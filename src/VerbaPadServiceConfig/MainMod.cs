@@ -1336,7 +1336,7 @@ namespace VerbaPadServiceConfig
                     {
                         list[num2].zero = 0;
                         list[num2].um = 0;
-                        list[num2].dois = 2147483647;
+                        list[num2].dois = int.MaxValue;
                     }
                     num2++;
                 }
