@@ -14,21 +14,21 @@ namespace VerbaPadServiceConfig
         private System.Windows.Forms.Timer tmrRefreshService;
         private Button butFechar;
         private Button butGravar;
-        private Label label1;
+        private Label lblHostName;
         private TextBox txtHostName;
-        private Label label2;
+        private Label lblPortNumber;
         private TextBox txtPortNumber;
         private RadioButton optServiceStop;
         private RadioButton optServiceStart;
-        private Label label3;
+        private Label lblFilePath;
         private TextBox txtFilePath;
-        private Button button1;
+        private Button butProcurar;
         private FolderBrowserDialog digFolders;
         private ServiceController srvCont;
         private TextBox txtJalridorURL;
         private Label lblJalridorURL;
         private string m_settingsdir = "";
-        private Button button2;
+        private Button butTestes;
         private System.ComponentModel.IContainer components = null;
            
            
@@ -275,7 +275,7 @@ namespace VerbaPadServiceConfig
             tx.SelectAll();
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void butProcurar_Click(object sender, EventArgs e)
         {
             try
             {
@@ -322,7 +322,7 @@ namespace VerbaPadServiceConfig
             this.tmrRefreshService.Start();
         }
 
-        private void button2_Click_1(object sender, EventArgs e)
+        private void butTestes_Click(object sender, EventArgs e)
         {
             frmTestes t = new frmTestes();
             t.ShowDialog();

@@ -110,7 +110,7 @@ namespace VerbaPadServiceConfig.Tests
                 field.Text = folder;
                 using (AnswerDialogs(form, dialog => { }))
                 {
-                    Find<Button>(form, "button1").PerformClick();
+                    Find<Button>(form, "butProcurar").PerformClick();
                 }
                 Assert.Equal(folder, field.Text);
                 using (AnswerDialogs(form, dialog =>
@@ -120,7 +120,7 @@ namespace VerbaPadServiceConfig.Tests
                     tree.SelectedNode = tree.Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text == "Personal");
                 }))
                 {
-                    Find<Button>(form, "button1").PerformClick();
+                    Find<Button>(form, "butProcurar").PerformClick();
                 }
                 Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.Personal), field.Text);
             });
