@@ -98,10 +98,9 @@ namespace VerbaPadServiceConfig
                 DirectoryInfo dirJalridor = null;
                 foreach (var dir in dirs)
                 {
-                    DirectoryInfo d = dir;
-                    if (d.Name.ToLower() == "jalridor")
+                    if (dir.Name.ToLower() == "jalridor")
                     {
-                        dirJalridor = d;
+                        dirJalridor = dir;
                     }
                 }
                 if (dirJalridor == null)
@@ -112,10 +111,9 @@ namespace VerbaPadServiceConfig
                 dirs = dirJalridor.GetDirectories();
                 foreach (var dir in dirs)
                 {
-                    DirectoryInfo d = dir;
-                    if (d.Name.ToLower() == "verbapadservice")
+                    if (dir.Name.ToLower() == "verbapadservice")
                     {
-                        dirOut = d;
+                        dirOut = dir;
                     }
                 }
                 if (dirOut == null)
