@@ -213,38 +213,35 @@ namespace VerbaPadServiceConfig
         {
             nodename = nodename.ToLower();
             string result = "";
-            string text = "";
-            DirectoryInfo directoryInfo = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
-            DirectoryInfo directoryInfo2 = null;
+            DirectoryInfo dirCommonApp = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
+            DirectoryInfo dirOut = null;
             try
             {
-                IEnumerable<DirectoryInfo> directories = directoryInfo.GetDirectories();
-                DirectoryInfo directoryInfo3 = null;
-                foreach (DirectoryInfo directoryInfo4 in directories)
+                IEnumerable<DirectoryInfo> directories = dirCommonApp.GetDirectories();
+                DirectoryInfo dirJalridor = null;
+                foreach (DirectoryInfo dir in directories)
                 {
-                    if (directoryInfo4.Name.ToLower() == "jalridor")
+                    if (dir.Name.ToLower() == "jalridor")
                     {
-                        directoryInfo3 = directoryInfo4;
+                        dirJalridor = dir;
                     }
                 }
-                if (directoryInfo3 == null)
+                if (dirJalridor == null)
                 {
-                    directoryInfo3 = directoryInfo.CreateSubdirectory("Jalridor");
-                    text = directoryInfo3.FullName;
+                    dirJalridor = dirCommonApp.CreateSubdirectory("Jalridor");
                 }
-                directories = directoryInfo3.GetDirectories();
-                foreach (DirectoryInfo directoryInfo5 in directories)
+                directories = dirJalridor.GetDirectories();
+                foreach (DirectoryInfo dir in directories)
                 {
-                    if (directoryInfo5.Name.ToLower() == "verbapadservice")
+                    if (dir.Name.ToLower() == "verbapadservice")
                     {
-                        directoryInfo2 = directoryInfo5;
+                        dirOut = dir;
                     }
                 }
-                if (directoryInfo2 == null)
+                if (dirOut == null)
                 {
-                    directoryInfo2 = directoryInfo3.CreateSubdirectory("VerbaPadService");
+                    dirOut = dirJalridor.CreateSubdirectory("VerbaPadService");
                 }
-                text = directoryInfo2.FullName;
             }
             catch
             {
@@ -252,13 +249,13 @@ namespace VerbaPadServiceConfig
             XmlTextReader xmlTextReader = null;
             try
             {
-                xmlTextReader = new XmlTextReader(string.Format("{0}\\VerbaPadServiceConfig.xml", directoryInfo2.FullName));
+                xmlTextReader = new XmlTextReader(string.Format("{0}\\VerbaPadServiceConfig.xml", dirOut.FullName));
                 xmlTextReader.XmlResolver = null;
-                string text3;
-                string text2;
-                text3 = (text2 = "");
-                bool flag = false;
-                bool flag2 = false;
+                string sNode;
+                string sNodeValue;
+                sNode = (sNodeValue = "");
+                bool bNodeStarted = false;
+                bool bHasNodeValue = false;
                 while (xmlTextReader.Read())
                 {
                     try
@@ -266,28 +263,28 @@ namespace VerbaPadServiceConfig
                         switch (xmlTextReader.NodeType)
                         {
                             case XmlNodeType.Element:
-                                flag = true;
-                                text3 = xmlTextReader.Name.ToLower();
+                                bNodeStarted = true;
+                                sNode = xmlTextReader.Name.ToLower();
                                 break;
                             case XmlNodeType.Text:
-                                flag2 = true;
-                                text2 = xmlTextReader.Value;
+                                bHasNodeValue = true;
+                                sNodeValue = xmlTextReader.Value;
                                 break;
                         }
-                        if (text3 == nodename && flag2)
+                        if (sNode == nodename && bHasNodeValue)
                         {
-                            result = text2;
+                            result = sNodeValue;
                             break;
                         }
                     }
                     catch (Exception)
                     {
                     }
-                    if (flag && flag2)
+                    if (bNodeStarted && bHasNodeValue)
                     {
-                        flag = false;
-                        flag2 = false;
-                        text3 = (text2 = "");
+                        bNodeStarted = false;
+                        bHasNodeValue = false;
+                        sNode = (sNodeValue = "");
                     }
                 }
                 xmlTextReader.Close();
