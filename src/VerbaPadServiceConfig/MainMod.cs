@@ -1246,14 +1246,14 @@ namespace VerbaPadServiceConfig
             retDesc3 = 0.0;
             retPrecario = "";
             retDescontoValor = 0;
-            string text = "";
+            string strPeriodo = "";
             SqlConnection sqlConnection = new SqlConnection(ConnStrManual(sqlServer, dbName, Login, pwd));
             SqlConnection sqlConnection2 = null;
             SqlConnection sqlConnection3 = null;
             try
             {
                 sqlConnection.Open();
-                int num = 0;
+                int intContagem = 0;
                 SqlCommand sqlCommand = new SqlCommand();
                 sqlCommand.Connection = sqlConnection;
                 sqlCommand.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = Cliente;
@@ -1266,8 +1266,8 @@ namespace VerbaPadServiceConfig
                     stringBuilder.Append(" and (Tipo='' or Tipo Like @TipoMov)");
                 }
                 sqlCommand.CommandText = stringBuilder.ToString();
-                num = drint(sqlCommand.ExecuteScalar());
-                if (num <= 0)
+                intContagem = drint(sqlCommand.ExecuteScalar());
+                if (intContagem <= 0)
                 {
                     sqlCommand.Dispose();
                     sqlConnection.Close();
@@ -1275,7 +1275,7 @@ namespace VerbaPadServiceConfig
                     return result;
                 }
                 List<TabDescontosArray> list = new List<TabDescontosArray>();
-                for (int i = 0; i <= num; i++)
+                for (int i = 0; i <= intContagem; i++)
                 {
                     list.Add(new TabDescontosArray(int.MaxValue, 0, int.MaxValue));
                 }
@@ -1293,7 +1293,7 @@ namespace VerbaPadServiceConfig
                 }
                 stringBuilder.Append("Order By datainicial Desc");
                 sqlCommand.CommandText = stringBuilder.ToString();
-                int num2 = 0;
+                int intLinha = 0;
                 SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
                 while (sqlDataReader.Read())
                 {
@@ -1302,61 +1302,61 @@ namespace VerbaPadServiceConfig
                     {
                         if (Hora.CompareTo(sqlDataReader["HoraIni"].ToString()) >= 0 && Hora.CompareTo(sqlDataReader["HoraFim"].ToString()) <= 0)
                         {
-                            DateTime value = Convert.ToDateTime(string.Format("{0} {1}", sqlDataReader["DataInicial"].ToString(), sqlDataReader["HoraIni"].ToString()));
-                            DateTime value2 = Convert.ToDateTime(string.Format("{0} {1}", sqlDataReader["DataFinal"].ToString(), sqlDataReader["HoraFim"].ToString()));
-                            TimeSpan value3 = value2 - value;
-                            list[num2].zero = drint(value3.TotalDays) + 1;
-                            list[num2].dois = drint(value3.TotalHours);
-                            list[num2].um = drint(sqlDataReader["NumRegisto"]);
+                            DateTime dtInicio = Convert.ToDateTime(string.Format("{0} {1}", sqlDataReader["DataInicial"].ToString(), sqlDataReader["HoraIni"].ToString()));
+                            DateTime dtFim = Convert.ToDateTime(string.Format("{0} {1}", sqlDataReader["DataFinal"].ToString(), sqlDataReader["HoraFim"].ToString()));
+                            TimeSpan tsPeriodo = dtFim - dtInicio;
+                            list[intLinha].zero = drint(tsPeriodo.TotalDays) + 1;
+                            list[intLinha].dois = drint(tsPeriodo.TotalHours);
+                            list[intLinha].um = drint(sqlDataReader["NumRegisto"]);
                         }
                         if (sqlDataReader["HoraIni"].ToString() == "00:00" && sqlDataReader["HoraFim"].ToString() == "00:00")
                         {
-                            DateTime value = Convert.ToDateTime(string.Format("{0} {1}", sqlDataReader["DataInicial"].ToString(), "00:00"));
-                            DateTime value2 = Convert.ToDateTime(string.Format("{0} {1}", sqlDataReader["DataFinal"].ToString(), "23:59"));
-                            TimeSpan value3 = value2 - value;
-                            list[num2].zero = drint(value3.TotalDays);
-                            list[num2].dois = drint(value3.TotalHours);
-                            list[num2].um = drint(sqlDataReader["NumRegisto"]);
+                            DateTime dtInicio = Convert.ToDateTime(string.Format("{0} {1}", sqlDataReader["DataInicial"].ToString(), "00:00"));
+                            DateTime dtFim = Convert.ToDateTime(string.Format("{0} {1}", sqlDataReader["DataFinal"].ToString(), "23:59"));
+                            TimeSpan tsPeriodo = dtFim - dtInicio;
+                            list[intLinha].zero = drint(tsPeriodo.TotalDays);
+                            list[intLinha].dois = drint(tsPeriodo.TotalHours);
+                            list[intLinha].um = drint(sqlDataReader["NumRegisto"]);
                             flagPeriodo = true;
                         }
                     }
                     if (!flagPeriodo && sqlDataReader["DataInicial"].ToString() == "" && sqlDataReader["DataFinal"].ToString() == "" && sqlDataReader["HoraIni"].ToString() == "00:00" && sqlDataReader["HoraFim"].ToString() == "00:00")
                     {
-                        DateTime value = Convert.ToDateTime(string.Format("{0} {1}", sqlDataReader["DataInicial"].ToString(), "00:00"));
-                        DateTime value2 = Convert.ToDateTime(string.Format("{0} {1}", sqlDataReader["DataFinal"].ToString(), "23:59"));
-                        TimeSpan value3 = value2 - value;
-                        list[num2].zero = drint(value3.TotalDays);
-                        list[num2].dois = drint(value3.TotalHours);
-                        list[num2].um = drint(sqlDataReader["NumRegisto"]);
+                        DateTime dtInicio = Convert.ToDateTime(string.Format("{0} {1}", sqlDataReader["DataInicial"].ToString(), "00:00"));
+                        DateTime dtFim = Convert.ToDateTime(string.Format("{0} {1}", sqlDataReader["DataFinal"].ToString(), "23:59"));
+                        TimeSpan tsPeriodo = dtFim - dtInicio;
+                        list[intLinha].zero = drint(tsPeriodo.TotalDays);
+                        list[intLinha].dois = drint(tsPeriodo.TotalHours);
+                        list[intLinha].um = drint(sqlDataReader["NumRegisto"]);
                     }
                     if (drdouble(sqlDataReader["controloquant"]) > 0.0)
                     {
-                        list[num2].zero = 0;
-                        list[num2].um = 0;
-                        list[num2].dois = int.MaxValue;
+                        list[intLinha].zero = 0;
+                        list[intLinha].um = 0;
+                        list[intLinha].dois = int.MaxValue;
                     }
-                    num2++;
+                    intLinha++;
                 }
                 sqlDataReader.Close();
                 sqlDataReader.Dispose();
-                int num3 = int.MaxValue;
-                int num4 = int.MaxValue;
-                int num5 = 0;
+                int intMenorDias = int.MaxValue;
+                int intMenorHoras = int.MaxValue;
+                int intNumRegisto = 0;
                 for (int j = 0; j < list.Count; j++)
                 {
-                    if (list[j].zero < num3 && list[j].dois < num4)
+                    if (list[j].zero < intMenorDias && list[j].dois < intMenorHoras)
                     {
-                        num3 = list[j].zero;
-                        num4 = list[j].dois;
-                        num5 = list[j].um;
+                        intMenorDias = list[j].zero;
+                        intMenorHoras = list[j].dois;
+                        intNumRegisto = list[j].um;
                     }
-                    if (list[j].zero == -1 && num5 == 0)
+                    if (list[j].zero == -1 && intNumRegisto == 0)
                     {
-                        num5 = list[j].um;
+                        intNumRegisto = list[j].um;
                     }
                 }
                 sqlCommand.Parameters.Clear();
-                sqlCommand.Parameters.Add("@NumRegisto", SqlDbType.Int).Value = num5;
+                sqlCommand.Parameters.Add("@NumRegisto", SqlDbType.Int).Value = intNumRegisto;
                 stringBuilder = new StringBuilder();
                 stringBuilder.Append("select PrecoDesc, PrecoDigit, PrecoPro, Desc1Digit, Desc2Digit, Desc3Digit, ");
                 stringBuilder.Append("DescCli, DescPro, DataInicial, DataFinal, Modelo, DescontoValor ");
@@ -1365,15 +1365,15 @@ namespace VerbaPadServiceConfig
                 sqlDataReader = sqlCommand.ExecuteReader();
                 if (sqlDataReader.Read())
                 {
-                    text = "";
+                    strPeriodo = "";
                     if (sqlDataReader["DataInicial"].ToString() != "")
                     {
-                        text = Convert.ToDateTime(sqlDataReader["DataInicial"].ToString()).ToString("dd-MM-yyyy");
-                        text = string.Format("{0}/{1}", text.Substring(6), Convert.ToDateTime(sqlDataReader["DataFinal"].ToString()).ToString("dd-MM-yyyy"));
+                        strPeriodo = Convert.ToDateTime(sqlDataReader["DataInicial"].ToString()).ToString("dd-MM-yyyy");
+                        strPeriodo = string.Format("{0}/{1}", strPeriodo.Substring(6), Convert.ToDateTime(sqlDataReader["DataFinal"].ToString()).ToString("dd-MM-yyyy"));
                     }
                     else
                     {
-                        text = "/";
+                        strPeriodo = "/";
                     }
                     sqlConnection2 = new SqlConnection(ConnStrManual(sqlServer, dbName, Login, pwd));
                     sqlConnection2.Open();
@@ -1550,7 +1550,7 @@ namespace VerbaPadServiceConfig
                 }
                 throw ex;
             }
-            retEncontrou = string.Format("{0}{1}", retEncontrou, text);
+            retEncontrou = string.Format("{0}{1}", retEncontrou, strPeriodo);
             return result;
         }
 
