@@ -3002,8 +3002,8 @@ namespace VerbaPadServiceConfig
                 outMsg = string.Format("ex_{0}", ex.Message);
                 return false;
             }
-            string a = "";
-            string text = "";
+            string strModulo = "";
+            string strClassifica = "";
             SqlCommand sqlCommand = new SqlCommand();
             sqlCommand.Connection = connRead;
             sqlCommand.CommandText = "Select Modulo, TipoMovClassifica from TabTipoMov With (NoLock) Where Codigo=@Codigo";
@@ -3013,8 +3013,8 @@ namespace VerbaPadServiceConfig
                 SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
                 if (sqlDataReader.Read())
                 {
-                    a = sqlDataReader["Modulo"].ToString();
-                    text = sqlDataReader["TipoMovClassifica"].ToString();
+                    strModulo = sqlDataReader["Modulo"].ToString();
+                    strClassifica = sqlDataReader["TipoMovClassifica"].ToString();
                 }
                 sqlDataReader.Close();
                 sqlDataReader.Dispose();
@@ -3025,21 +3025,21 @@ namespace VerbaPadServiceConfig
                 return false;
             }
             sqlCommand.Dispose();
-            if ((a.Equals("CL") || a.Equals("FC")) && text.Equals(""))
+            if ((strModulo.Equals("CL") || strModulo.Equals("FC")) && strClassifica.Equals(""))
             {
                 result = false;
             }
-            if (!a.Equals("CL") && !a.Equals("FC"))
+            if (!strModulo.Equals("CL") && !strModulo.Equals("FC"))
             {
                 return result;
             }
-            if (drint(Ano) < 2013 && text.Equals("FS"))
+            if (drint(Ano) < 2013 && strClassifica.Equals("FS"))
             {
                 result = false;
                 outMsg = "Validação dos Tipos de Movimento\r\nOs tipos de movimento classificados como fatura simplificada só podem ser movimentados a partir de 1 de Janeiro de 2013.\r\nAté lá continue a utilizar Vendas a Dinheiro / Pronto!";
                 return result;
             }
-            if (drint(Ano) >= 2013 && (text.Equals("VD") || text.Equals("TD") || text.Equals("TV")))
+            if (drint(Ano) >= 2013 && (strClassifica.Equals("VD") || strClassifica.Equals("TD") || strClassifica.Equals("TV")))
             {
                 outMsg = "Validação dos Tipos de Movimento\r\nOs documentos classificados como Vendas a Dinheiro, Talões de Venda e Talões de Devolução só podem ser movimentados até 31 de Dezembro de 2012\r\nSubstitua os Documentos por Faturas Simplificadas / Notas de Crédito";
                 result = false;
@@ -3057,8 +3057,8 @@ namespace VerbaPadServiceConfig
             {
                 return false;
             }
-            string text = "";
-            string value = "";
+            string strModulo = "";
+            string strClassifica = "";
             SqlCommand sqlCommand = new SqlCommand();
             sqlCommand.Connection = conn;
             sqlCommand.CommandText = "Select Modulo, TipoMovClassifica from TabTipoMov With (NoLock) Where Codigo=@Codigo";
@@ -3068,8 +3068,8 @@ namespace VerbaPadServiceConfig
                 SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
                 if (sqlDataReader.Read())
                 {
-                    text = sqlDataReader["Modulo"].ToString();
-                    value = sqlDataReader["TipoMovClassifica"].ToString();
+                    strModulo = sqlDataReader["Modulo"].ToString();
+                    strClassifica = sqlDataReader["TipoMovClassifica"].ToString();
                 }
                 sqlDataReader.Close();
                 sqlDataReader.Dispose();
@@ -3079,17 +3079,17 @@ namespace VerbaPadServiceConfig
                 return false;
             }
             sqlCommand.Dispose();
-            double num = 0.0;
+            double curLimite = 0.0;
             bool result = false;
-            if (text.Equals("FC") || text.Equals("CL"))
+            if (strModulo.Equals("FC") || strModulo.Equals("CL"))
             {
-                if (value.Equals("FS"))
+                if (strClassifica.Equals("FS"))
                 {
                     IsFaturaSimplificada = true;
                     result = true;
                 }
             }
-            if (!CheckRetalhista(conn, ref num, ref num))
+            if (!CheckRetalhista(conn, ref curLimite, ref curLimite))
             {
                 result = false;
             }
@@ -3169,28 +3169,28 @@ namespace VerbaPadServiceConfig
                 outMsg = string.Format("ex_{0}", ex.Message);
                 return false;
             }
-            double num = 0.0;
-            double num2 = 0.0;
-            bool flag = false;
+            double curLimBens = 0.0;
+            double curLimBensServicos = 0.0;
+            bool bRetalhista = false;
             try
             {
-                flag = CheckRetalhista(connRead, ref num, ref num2);
+                bRetalhista = CheckRetalhista(connRead, ref curLimBens, ref curLimBensServicos);
             }
             catch (Exception ex)
             {
                 outMsg = string.Format("ex_{0}", ex.Message);
                 return false;
             }
-            if (!flag)
+            if (!bRetalhista)
             {
-                if (TotalDoc <= num2)
+                if (TotalDoc <= curLimBensServicos)
                 {
                     result = true;
                 }
                 else
                 {
                     result = false;
-                    outMsg = string.Format("O Limite máximo para emissão de faturas simplificadas é de {0}!\r\nNeste caso, altere os movimentos para Faturas para poder encerrar o documento.\r\nO documento terá que ser encerrado no computador que tem a Verba em Execução!", FDNum(num2, 2));
+                    outMsg = string.Format("O Limite máximo para emissão de faturas simplificadas é de {0}!\r\nNeste caso, altere os movimentos para Faturas para poder encerrar o documento.\r\nO documento terá que ser encerrado no computador que tem a Verba em Execução!", FDNum(curLimBensServicos, 2));
                 }
                 return result;
             }
@@ -3215,13 +3215,13 @@ namespace VerbaPadServiceConfig
             sqlCommand3.Parameters.Add("@TabIva2", SqlDbType.VarChar, 2).Value = TabIva2;
             sqlCommand3.Parameters.Add("@TabIva3", SqlDbType.VarChar, 2).Value = TabIva3;
             sqlCommand3.Parameters.Add("@TabIva4", SqlDbType.VarChar, 2).Value = TabIva4;
-            bool flag2 = false;
+            bool bTemServicos = false;
             try
             {
                 SqlDataReader sqlDataReader = sqlCommand3.ExecuteReader();
                 if (sqlDataReader.Read())
                 {
-                    flag2 = true;
+                    bTemServicos = true;
                 }
                 sqlDataReader.Close();
             }
@@ -3230,37 +3230,37 @@ namespace VerbaPadServiceConfig
                 outMsg = string.Format("ex_{0}", ex.Message);
                 return false;
             }
-            if (flag2)
+            if (bTemServicos)
             {
-                if (TotalDoc <= num2)
+                if (TotalDoc <= curLimBensServicos)
                 {
                     result = true;
                 }
                 else
                 {
-                    outMsg = string.Format("O Limite máximo para a Emissão de Faturas Simplificadas com Bens / Serviços é de {0}\r\nNeste caso, altere os movimentos para Faturas para poder encerrar o documento.\r\nO documento terá que ser encerrado no computador que tem a Verba em Execução!", FDNum(num2, 2));
+                    outMsg = string.Format("O Limite máximo para a Emissão de Faturas Simplificadas com Bens / Serviços é de {0}\r\nNeste caso, altere os movimentos para Faturas para poder encerrar o documento.\r\nO documento terá que ser encerrado no computador que tem a Verba em Execução!", FDNum(curLimBensServicos, 2));
                     result = false;
                 }
             }
             else if (SujPassivo == 0)
             {
-                if (TotalDoc <= num)
+                if (TotalDoc <= curLimBens)
                 {
                     result = true;
                 }
                 else
                 {
-                    outMsg = string.Format("O Limite máximo para a Emissão de Faturas Simplificadas de Bens a Sujeitos não passivos é de {0}!\r\nNeste caso, altere os movimentos para Faturas para poder encerrar o documento.\r\nO documento terá que ser encerrado no computador que tem a Verba em Execução!", FDNum(num, 2));
+                    outMsg = string.Format("O Limite máximo para a Emissão de Faturas Simplificadas de Bens a Sujeitos não passivos é de {0}!\r\nNeste caso, altere os movimentos para Faturas para poder encerrar o documento.\r\nO documento terá que ser encerrado no computador que tem a Verba em Execução!", FDNum(curLimBens, 2));
                     result = false;
                 }
             }
-            else if (TotalDoc <= num2)
+            else if (TotalDoc <= curLimBensServicos)
             {
                 result = true;
             }
             else
             {
-                outMsg = string.Format("O Limite máximo para a Emissão de Faturas Simplificadas é de {0}!\r\nNeste caso, altere os movimentos para Faturas para poder encerrar o documento.\r\nO documento terá que ser encerrado no computador que tem a Verba em Execução!", FDNum(num2, 2));
+                outMsg = string.Format("O Limite máximo para a Emissão de Faturas Simplificadas é de {0}!\r\nNeste caso, altere os movimentos para Faturas para poder encerrar o documento.\r\nO documento terá que ser encerrado no computador que tem a Verba em Execução!", FDNum(curLimBensServicos, 2));
                 result = false;
             }
             return result;
