@@ -1952,9 +1952,9 @@ namespace VerbaPadServiceConfig
             refHash = "";
             refHashControl = 0;
             refNotaCertificacao = "";
-            int num = 0;
-            int num2 = 0;
-            string text = "";
+            int intControloHash = 0;
+            int intCopiaOriginal = 0;
+            string strClassifica = "";
             SqlCommand sqlCommand = new SqlCommand();
             sqlCommand.Connection = conn;
             if (trans != null)
@@ -1968,9 +1968,9 @@ namespace VerbaPadServiceConfig
                 SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
                 if (sqlDataReader.Read())
                 {
-                    num = drint(sqlDataReader["ControloHash"]);
-                    num2 = drint(sqlDataReader["CopiaDocumentoOriginal"]);
-                    text = sqlDataReader["TipoMovClassifica"].ToString();
+                    intControloHash = drint(sqlDataReader["ControloHash"]);
+                    intCopiaOriginal = drint(sqlDataReader["CopiaDocumentoOriginal"]);
+                    strClassifica = sqlDataReader["TipoMovClassifica"].ToString();
                 }
                 else
                 {
@@ -1982,28 +1982,28 @@ namespace VerbaPadServiceConfig
                 sqlDataReader.Close();
                 sqlDataReader.Dispose();
                 sqlCommand.Dispose();
-                if (num2 == 1)
+                if (intCopiaOriginal == 1)
                 {
-                    refNotaCertificacao = string.Format("Cópia do documento original-{0} M {1}/{2}", text, SerieRecuperada, NumeroRecuperado);
-                    num = 1;
+                    refNotaCertificacao = string.Format("Cópia do documento original-{0} M {1}/{2}", strClassifica, SerieRecuperada, NumeroRecuperado);
+                    intControloHash = 1;
                 }
                 else
                 {
                     refNotaCertificacao = "Processado por Programa Certificado nº. 1458/AT - Verb@";
                 }
-                if (num == 1)
+                if (intControloHash == 1)
                 {
                     if (!ControloNumeroData(conn, trans, Tipo, Numero, Data))
                     {
                         throw new Exception(string.Format("Existem movimentos com número ou data superior para o tipo de movimento {0}", Tipo));
                     }
                     DateTime dateTime = DateTime.Parse(DataSys);
-                    string text2 = dateTime.ToString("yyyy-MM-ddTHH:mm:ss");
-                    string text3 = Data.Substring(0, 4);
-                    string text4 = FDNum1(TotalDoc + TotalIRS, 2);
-                    text4 = AlteraSepValorParaPonto(text4);
+                    string strDataSys = dateTime.ToString("yyyy-MM-ddTHH:mm:ss");
+                    string strAno = Data.Substring(0, 4);
+                    string strTotal = FDNum1(TotalDoc + TotalIRS, 2);
+                    strTotal = AlteraSepValorParaPonto(strTotal);
                     refHashControl = 1;
-                    string empty = string.Empty;
+                    string strLastHash = string.Empty;
                     SqlCommand sqlCommand2 = new SqlCommand();
                     sqlCommand2.Connection = conn;
                     if (trans != null)
@@ -2012,7 +2012,7 @@ namespace VerbaPadServiceConfig
                     }
                     sqlCommand2.Parameters.Add("@Tipo", SqlDbType.VarChar, 3).Value = Tipo;
                     sqlCommand2.Parameters.Add("@Numero", SqlDbType.VarChar, 8).Value = Numero;
-                    sqlCommand2.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = text3;
+                    sqlCommand2.Parameters.Add("@Ano", SqlDbType.VarChar, 4).Value = strAno;
                     StringBuilder stringBuilder = new StringBuilder();
                     stringBuilder.Append("Select Top 1 [Hash] as LastHash ");
                     if (TipoEntidade == "C")
@@ -2031,19 +2031,19 @@ namespace VerbaPadServiceConfig
                     SqlDataReader sqlDataReader2 = sqlCommand2.ExecuteReader();
                     if (sqlDataReader2.Read())
                     {
-                        empty = sqlDataReader2["LastHash"].ToString();
+                        strLastHash = sqlDataReader2["LastHash"].ToString();
                     }
                     sqlDataReader2.Close();
                     sqlDataReader2.Dispose();
-                    string text5 = string.Format("{0};{1};{2} {3}/{4};{5};{6}", new object[]
+                    string strToHash = string.Format("{0};{1};{2} {3}/{4};{5};{6}", new object[]
 					{
 						Data,
-						text2,
+						strDataSys,
 						Tipo,
-						text3,
+						strAno,
 						Numero,
-						text4,
-						empty
+						strTotal,
+						strLastHash
 					});
                     clsEncripta clsEncripta = new clsEncriptaClass();
                     string modulus = clsEncripta.Desencripta(TipoEnc.TE_Hexa, Keyp, CVerbaPadLic.modulus, 475869);
@@ -2054,7 +2054,7 @@ namespace VerbaPadServiceConfig
                     string dq = clsEncripta.Desencripta(TipoEnc.TE_Hexa, Keyp, CVerbaPadLic.dq, 475869);
                     string inverseQ = clsEncripta.Desencripta(TipoEnc.TE_Hexa, Keyp, CVerbaPadLic.inverseQ, 475869);
                     string d = clsEncripta.Desencripta(TipoEnc.TE_Hexa, Keyp, CVerbaPadLic.d, 475869);
-                    refHash = Assina_Nova(text5, modulus, exponent, p, q, dp, dq, inverseQ, d);
+                    refHash = Assina_Nova(strToHash, modulus, exponent, p, q, dp, dq, inverseQ, d);
                     if (refHash.Trim().Length != 0)
                     {
                         refNotaCertificacao = string.Format("{0}{1}{2}{3}-Processado por Programa Certificado nº 1458/AT", new object[]
@@ -2064,12 +2064,12 @@ namespace VerbaPadServiceConfig
 							refHash.Substring(20, 1),
 							refHash.Substring(30, 1)
 						});
-                        if (num2 == 1)
+                        if (intCopiaOriginal == 1)
                         {
                             refNotaCertificacao = string.Format("{0} Cópia do documento original-{1} M{2}/{3}", new object[]
 							{
 								refNotaCertificacao,
-								text,
+								strClassifica,
 								SerieRecuperada,
 								NumeroRecuperado
 							});
