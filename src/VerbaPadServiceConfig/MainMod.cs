@@ -2563,15 +2563,15 @@ namespace VerbaPadServiceConfig
             try
             {
                 StringBuilder stringBuilder = new StringBuilder();
-                int num = 0;
+                int intFormula = 0;
                 SqlCommand sqlCommand = new SqlCommand();
                 sqlCommand.Connection = conn;
                 sqlCommand.CommandText = "Select FormulaPrecoMedioCusto from ParamGeral";
-                num = drint(sqlCommand.ExecuteScalar());
+                intFormula = drint(sqlCommand.ExecuteScalar());
                 sqlCommand.Dispose();
-                if (num == 0)
+                if (intFormula == 0)
                 {
-                    num = 1;
+                    intFormula = 1;
                 }
                 SqlCommand sqlCommand2 = new SqlCommand();
                 sqlCommand2.Connection = conn;
@@ -2595,7 +2595,7 @@ namespace VerbaPadServiceConfig
                 double num4 = 0.0;
                 double num5 = 0.0;
                 double num6 = 0.0;
-                if (num == 1)
+                if (intFormula == 1)
                 {
                     StringBuilder stringBuilder2 = new StringBuilder();
                     stringBuilder2.Append("select Quant=sum(IsNull(quantnormal,0)), ");
@@ -2662,7 +2662,7 @@ namespace VerbaPadServiceConfig
                     double num8 = 0.0;
                     double num9 = 0.0;
                     double num10 = 0.0;
-                    if (num == 2)
+                    if (intFormula == 2)
                     {
                         num7 = 0.0;
                         num8 = 0.0;
@@ -2736,7 +2736,7 @@ namespace VerbaPadServiceConfig
                         }
                         result = num10;
                     }
-                    else if (num == 3)
+                    else if (intFormula == 3)
                     {
                         num7 = 0.0;
                         num8 = 0.0;
