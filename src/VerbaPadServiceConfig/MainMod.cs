@@ -1154,14 +1154,14 @@ namespace VerbaPadServiceConfig
             retDesc3 = 0.0;
             try
             {
-                string text = "";
-                string text2 = "";
-                double num = 0.0;
-                double num2 = 0.0;
-                double num3 = 0.0;
-                double num4 = 0.0;
-                double num5 = 0.0;
-                double num6 = 0.0;
+                string strTabelaCli = "";
+                string strTabelaPro = "";
+                double curDescCli1 = 0.0;
+                double curDescCli2 = 0.0;
+                double curDescCli3 = 0.0;
+                double curDescPro1 = 0.0;
+                double curDescPro2 = 0.0;
+                double curDescPro3 = 0.0;
                 SqlCommand sqlCommand = new SqlCommand();
                 sqlCommand.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = Cliente;
                 sqlCommand.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = Produto;
@@ -1174,38 +1174,38 @@ namespace VerbaPadServiceConfig
                 SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
                 if (sqlDataReader.Read())
                 {
-                    text = sqlDataReader["DescontoCli"].ToString();
-                    text2 = sqlDataReader["DescontoPro"].ToString();
+                    strTabelaCli = sqlDataReader["DescontoCli"].ToString();
+                    strTabelaPro = sqlDataReader["DescontoPro"].ToString();
                 }
                 sqlDataReader.Close();
                 sqlDataReader.Dispose();
                 sqlCommand.Dispose();
-                if (text.Trim() != "")
+                if (strTabelaCli.Trim() != "")
                 {
                     sqlCommand.Parameters.Clear();
-                    sqlCommand.Parameters.Add("@Codigo", SqlDbType.VarChar, 4).Value = text;
+                    sqlCommand.Parameters.Add("@Codigo", SqlDbType.VarChar, 4).Value = strTabelaCli;
                     sqlCommand.CommandText = "Select Desconto1,Desconto2,Desconto3 from TabDescontosTabelados With (NoLock) where Codigo=@Codigo";
                     SqlDataReader sqlDataReader2 = sqlCommand.ExecuteReader();
                     if (sqlDataReader2.Read())
                     {
-                        num = drdouble(sqlDataReader2["Desconto1"]);
-                        num2 = drdouble(sqlDataReader2["Desconto2"]);
-                        num3 = drdouble(sqlDataReader2["Desconto3"]);
+                        curDescCli1 = drdouble(sqlDataReader2["Desconto1"]);
+                        curDescCli2 = drdouble(sqlDataReader2["Desconto2"]);
+                        curDescCli3 = drdouble(sqlDataReader2["Desconto3"]);
                     }
                     sqlDataReader2.Close();
                     sqlDataReader2.Dispose();
                 }
-                if (text2.Trim() != "")
+                if (strTabelaPro.Trim() != "")
                 {
                     sqlCommand.Parameters.Clear();
-                    sqlCommand.Parameters.Add("@Codigo", SqlDbType.VarChar, 4).Value = text2;
+                    sqlCommand.Parameters.Add("@Codigo", SqlDbType.VarChar, 4).Value = strTabelaPro;
                     sqlCommand.CommandText = "Select Desconto1,Desconto2,Desconto3 from TabDescontosTabelados With (NoLock) where Codigo=@Codigo";
                     SqlDataReader sqlDataReader3 = sqlCommand.ExecuteReader();
                     if (sqlDataReader3.Read())
                     {
-                        num4 = drdouble(sqlDataReader3["Desconto1"]);
-                        num5 = drdouble(sqlDataReader3["Desconto2"]);
-                        num6 = drdouble(sqlDataReader3["Desconto3"]);
+                        curDescPro1 = drdouble(sqlDataReader3["Desconto1"]);
+                        curDescPro2 = drdouble(sqlDataReader3["Desconto2"]);
+                        curDescPro3 = drdouble(sqlDataReader3["Desconto3"]);
                     }
                     sqlDataReader3.Close();
                     sqlDataReader3.Dispose();
@@ -1213,19 +1213,19 @@ namespace VerbaPadServiceConfig
                 double descVal = 0.0;
                 double descVal2 = 0.0;
                 double descVal3 = 0.0;
-                double num7 = CalculaValoresDescontos(10000.0, numDecGeral, num, num2, num3, out descVal, out descVal2, out descVal3);
-                double num8 = CalculaValoresDescontos(10000.0, numDecGeral, num4, num5, num6, out descVal, out descVal2, out descVal3);
-                if (num7 < num8)
+                double curTotalCli = CalculaValoresDescontos(10000.0, numDecGeral, curDescCli1, curDescCli2, curDescCli3, out descVal, out descVal2, out descVal3);
+                double curTotalPro = CalculaValoresDescontos(10000.0, numDecGeral, curDescPro1, curDescPro2, curDescPro3, out descVal, out descVal2, out descVal3);
+                if (curTotalCli < curTotalPro)
                 {
-                    retDesc1 = num;
-                    retDesc2 = num2;
-                    retDesc3 = num3;
+                    retDesc1 = curDescCli1;
+                    retDesc2 = curDescCli2;
+                    retDesc3 = curDescCli3;
                 }
                 else
                 {
-                    retDesc1 = num4;
-                    retDesc2 = num5;
-                    retDesc3 = num6;
+                    retDesc1 = curDescPro1;
+                    retDesc2 = curDescPro2;
+                    retDesc3 = curDescPro3;
                 }
             }
             catch (Exception ex)
