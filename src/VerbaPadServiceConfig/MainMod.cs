@@ -1023,24 +1023,24 @@ namespace VerbaPadServiceConfig
                 SqlCommand sqlCommand = new SqlCommand();
                 if (CliFor == "C")
                 {
-                    string text = "";
-                    string text2 = "";
-                    string text3 = "";
-                    string text4 = "";
+                    string strDescontos = "";
+                    string strDesconto1 = "";
+                    string strDesconto2 = "";
+                    string strDesconto3 = "";
                     sqlCommand.Connection = conn;
                     sqlCommand.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = Utilizador;
                     sqlCommand.CommandText = "Select Descontos, Desconto1, Desconto2, Desconto3 from UtilConfGeral Where Utilizador=@Utilizador";
                     SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
                     if (sqlDataReader.Read())
                     {
-                        text = sqlDataReader["Descontos"].ToString();
-                        text2 = sqlDataReader["Desconto1"].ToString().Trim();
-                        text3 = sqlDataReader["Desconto2"].ToString().Trim();
-                        text4 = sqlDataReader["Desconto3"].ToString().Trim();
+                        strDescontos = sqlDataReader["Descontos"].ToString();
+                        strDesconto1 = sqlDataReader["Desconto1"].ToString().Trim();
+                        strDesconto2 = sqlDataReader["Desconto2"].ToString().Trim();
+                        strDesconto3 = sqlDataReader["Desconto3"].ToString().Trim();
                     }
                     sqlDataReader.Close();
                     sqlDataReader.Dispose();
-                    if (text == "P")
+                    if (strDescontos == "P")
                     {
                         sqlCommand.Parameters.Clear();
                         sqlCommand.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = Produto;
@@ -1048,23 +1048,23 @@ namespace VerbaPadServiceConfig
                         SqlDataReader sqlDataReader2 = sqlCommand.ExecuteReader();
                         if (sqlDataReader2.Read())
                         {
-                            if (text2.Length != 0)
+                            if (strDesconto1.Length != 0)
                             {
-                                retDesc1 = drdouble(sqlDataReader2[string.Format("DescontoVenda{0}", text2)]);
+                                retDesc1 = drdouble(sqlDataReader2[string.Format("DescontoVenda{0}", strDesconto1)]);
                             }
-                            if (text3.Length != 0)
+                            if (strDesconto2.Length != 0)
                             {
-                                retDesc2 = drdouble(sqlDataReader2[string.Format("DescontoVenda{0}", text3)]);
+                                retDesc2 = drdouble(sqlDataReader2[string.Format("DescontoVenda{0}", strDesconto2)]);
                             }
-                            if (text4.Length != 0)
+                            if (strDesconto3.Length != 0)
                             {
-                                retDesc3 = drdouble(sqlDataReader2[string.Format("DescontoVenda{0}", text4)]);
+                                retDesc3 = drdouble(sqlDataReader2[string.Format("DescontoVenda{0}", strDesconto3)]);
                             }
                         }
                         sqlDataReader2.Close();
                         sqlDataReader2.Dispose();
                     }
-                    else if (text == "C")
+                    else if (strDescontos == "C")
                     {
                         sqlCommand.Parameters.Clear();
                         sqlCommand.Parameters.Add("@Cliente", SqlDbType.VarChar, 10).Value = Entidade;
@@ -1072,41 +1072,41 @@ namespace VerbaPadServiceConfig
                         SqlDataReader sqlDataReader3 = sqlCommand.ExecuteReader();
                         if (sqlDataReader3.Read())
                         {
-                            if (text2.Length != 0)
+                            if (strDesconto1.Length != 0)
                             {
-                                retDesc1 = drdouble(sqlDataReader3[string.Format("Desconto{0}", text2)]);
+                                retDesc1 = drdouble(sqlDataReader3[string.Format("Desconto{0}", strDesconto1)]);
                             }
-                            if (text3.Length != 0)
+                            if (strDesconto2.Length != 0)
                             {
-                                retDesc2 = drdouble(sqlDataReader3[string.Format("Desconto{0}", text3)]);
+                                retDesc2 = drdouble(sqlDataReader3[string.Format("Desconto{0}", strDesconto2)]);
                             }
-                            if (text4.Length != 0)
+                            if (strDesconto3.Length != 0)
                             {
-                                retDesc3 = drdouble(sqlDataReader3[string.Format("Desconto{0}", text4)]);
+                                retDesc3 = drdouble(sqlDataReader3[string.Format("Desconto{0}", strDesconto3)]);
                             }
                         }
                         sqlDataReader3.Close();
                         sqlDataReader3.Dispose();
                     }
-                    else if (text == "T")
+                    else if (strDescontos == "T")
                     {
                         DescontoTabelado(conn, Entidade, Produto, numDecGeral, out retDesc1, out retDesc2, out retDesc3);
                     }
                 }
                 else if (CliFor == "F")
                 {
-                    int num = 0;
+                    int intDescFPro = 0;
                     sqlCommand.Connection = conn;
                     sqlCommand.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = Utilizador;
                     sqlCommand.CommandText = "Select DescFPro from UtilConfGeral Where Utilizador=@Utilizador";
                     SqlDataReader sqlDataReader4 = sqlCommand.ExecuteReader();
                     if (sqlDataReader4.Read())
                     {
-                        num = drint(sqlDataReader4["DescFPro"]);
+                        intDescFPro = drint(sqlDataReader4["DescFPro"]);
                     }
                     sqlDataReader4.Close();
                     sqlDataReader4.Dispose();
-                    if (num == 1)
+                    if (intDescFPro == 1)
                     {
                         sqlCommand.Parameters.Clear();
                         sqlCommand.Parameters.Add("@Produto", SqlDbType.VarChar, 15).Value = Produto;
